@@ -1,0 +1,5 @@
+using System.Windows;
+
+namespace irSidekickDeploy;
+
+public partial class App : Application;
