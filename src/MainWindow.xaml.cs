@@ -7,8 +7,6 @@ using System.Windows.Threading;
 
 using Shared;
 
-using IoPath = System.IO.Path;
-
 namespace irSidekickDeploy;
 
 public class ProgramSelectItem : INotifyPropertyChanged
@@ -290,7 +288,7 @@ public partial class MainWindow : Window
                 OverallProgress.Value = overallStart;
 
                 LogProgress($"Installing irSidekick{prog.ShortName}...");
-                string progFolder = IoPath.Combine(_parentFolder, prog.ShortName);
+                string progFolder = Path.Combine(_parentFolder, prog.ShortName);
 
                 (bool result, string errorMsg) = await DownloadHelper.DownloadAndExtractAsync(
                     prog.Name, progFolder,
@@ -364,7 +362,7 @@ public partial class MainWindow : Window
         BtnDotNetInstall.IsEnabled = false;
         BtnDotNetInstall.Content = "Downloading...";
 
-        string tempPath = IoPath.Combine(IoPath.GetTempPath(), "ndp48-web.exe");
+        string tempPath = Path.Combine(Path.GetTempPath(), "ndp48-web.exe");
 
         try
         {
