@@ -277,8 +277,7 @@ public partial class MainWindow : Window
             int totalPrograms = selectedPrograms.Count;
             for (int i = 0; i < totalPrograms; i++)
             {
-                ProgramSelectItem selection = selectedPrograms[i];
-                ProgramInfo prog = selection.ProgramInfo;
+                ProgramInfo prog = selectedPrograms[i].ProgramInfo;
                 // Overall bar: the utilities take 5–10, and each program then starts at its share
                 // of the remaining 90. With 3 programs the starts are 10, 40 and 70. The bar
                 // reaches 100 only at the end.
