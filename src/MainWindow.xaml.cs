@@ -453,12 +453,12 @@ public partial class MainWindow : Window
 
     private static string LoadEulaText()
     {
-        System.Windows.Resources.StreamResourceInfo? stream = System.Windows.Application.GetResourceStream(
+        System.Windows.Resources.StreamResourceInfo? resource = Application.GetResourceStream(
             new Uri("pack://application:,,,/Resources/EULA"));
         // This text is shown in place of the licence when the resource is missing. The user can
         // still accept it.
-        if (stream is null) return "EULA text not found.";
-        using StreamReader reader = new StreamReader(stream.Stream);
+        if (resource is null) return "EULA text not found.";
+        using StreamReader reader = new StreamReader(resource.Stream);
         return reader.ReadToEnd();
     }
 }
