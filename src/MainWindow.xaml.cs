@@ -314,7 +314,7 @@ public partial class MainWindow : Window
 
                 // Ensure desktop shortcut exists.
                 ShortcutHelper.EnsureDesktopShortcut(prog, _parentFolder);
-                LogProgress($"  Desktop shortcut ensured");
+                LogProgress("  Desktop shortcut ensured");
 
                 // Remove old Inno registry entry.
                 RegistryHelper.DeleteInnoEntry(prog);
